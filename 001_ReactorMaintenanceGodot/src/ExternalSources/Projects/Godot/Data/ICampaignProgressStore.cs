@@ -1,0 +1,7 @@
+namespace ReactorMaintenance.Godot.Data;
+
+public interface ICampaignProgressStore
+{
+	CampaignProgress Load();
+	void Save(CampaignProgress progress);
+}
