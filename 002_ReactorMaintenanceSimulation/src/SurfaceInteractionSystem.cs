@@ -4,6 +4,25 @@ namespace ReactorMaintenance.Simulation;
 
 internal static class SurfaceInteractionSystem
 {
+    /// <summary>One simulation step of the surface: each floor cell's own interactions and evaporation, then
+    /// flow and ignition between each pair of adjacent floor cells, all read from the same state.</summary>
+    public static LevelState Resolve(LevelState level)
+    {
+        var deltas = level.Surface.Select(_ => new SurfaceDelta()).ToArray();
+        foreach (var position in level.AllPositions().Where(level.IsFloor))
+        {
+            ApplySameCellInteractions(level, position, deltas);
+            ApplyWaterMitigation(level, position, deltas);
+            ApplyEvaporation(level, position, deltas);
+            foreach (var neighbour in new[] { new GridPosition(position.X + 1, position.Y), new GridPosition(position.X, position.Y + 1) })
+            {
+                if (level.IsFloor(neighbour)) ApplyAdjacentInteractions(level, position, neighbour, deltas);
+            }
+        }
+
+        return level with { Surface = level.Surface.Select((cell, index) => deltas[index].Apply(cell).Clamp()).ToArray() };
+    }
+
     public static LevelState AdvanceDurations(LevelState level)
     {
         var surface = level.Surface.Select(cell => cell with

@@ -100,6 +100,14 @@ public static class LevelStateExtensions
         return propagatedUnderground is not null && propagatedUnderground.Amount > 0 && propagatedUnderground.Intensity > 0;
     }
 
+    /// <summary>Whether the robot stands at an active All-Seeing-Eye terminal that is powered.</summary>
+    public static bool HasActivePoweredTerminalAccess(this LevelState level)
+    {
+        return level.AllPositions().Any(position => level.GetProp(position) is { Type: EPropType.AllSeeingEyeTerminal, Active: true }
+            && position.ManhattanDistance(level.Robot.Position) <= 1
+            && level.IsPowered(position));
+    }
+
     public static LevelState SetTerrain(this LevelState level, GridPosition position, ECellTerrain terrain)
     {
         ECellTerrain[] terrainArray = level.Terrain.ToArray();

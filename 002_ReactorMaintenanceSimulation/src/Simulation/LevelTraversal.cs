@@ -5,7 +5,7 @@ namespace ReactorMaintenance.Simulation;
 /// <summary>Internal helpers for walking a level's grid.</summary>
 internal static class LevelTraversal
 {
-    public static IEnumerable<GridPosition> AllPositions(LevelState level)
+    public static IEnumerable<GridPosition> AllPositions(this LevelState level)
     {
         for (var y = 0; y < level.Height; y++)
         {

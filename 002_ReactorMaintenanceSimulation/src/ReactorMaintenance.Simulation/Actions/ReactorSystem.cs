@@ -72,7 +72,7 @@ internal static class ReactorSystem
             || SimulationBands.Heat(surface.Heat) == EBand.Critical);
         var consumersSatisfied = !anyCritical && HasRequiredConsumers(level) && !level.Props.Any(prop => prop.Type == EPropType.Consumer && HasConsumerTrouble(prop));
         var isRecoverable = !consumersSatisfied || level.Leaks.Any(leak => !leak.Repaired);
-        var nextState = anyCritical ? ELevelState.Detrimental : isRecoverable ? ELevelState.Recoverable : ELevelState.Stable;
+        var nextState = anyCritical ? ELevelState.Critical : isRecoverable ? ELevelState.Caution : ELevelState.Stable;
         return level with
         {
             Reactors = reactors,
@@ -125,9 +125,9 @@ internal static class ReactorSystem
 
     private static bool HasConsumerTrouble(PropState prop)
     {
-        return prop.FuelServiceState is EConsumerServiceState.TooLittle or EConsumerServiceState.TooMuch
-            || prop.WaterServiceState is EConsumerServiceState.TooLittle or EConsumerServiceState.TooMuch
-            || prop.ElectricityServiceState is EConsumerServiceState.TooLittle or EConsumerServiceState.TooMuch;
+        return prop.FuelServiceState is EConsumerServiceState.Starved
+            || prop.WaterServiceState is EConsumerServiceState.Starved
+            || prop.ElectricityServiceState is EConsumerServiceState.Starved;
     }
 
     private static LevelState Refuse(LevelState level, string message)

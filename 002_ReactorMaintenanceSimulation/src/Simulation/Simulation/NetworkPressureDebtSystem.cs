@@ -86,7 +86,7 @@ internal static class NetworkPressureDebtSystem
         while (queue.Count > 0)
         {
             GridPosition position = queue.Dequeue();
-            foreach (GridPosition neighbour in LevelTraversal.Neighbours(level, position, ECellTerrain.Passable, ECellTerrain.Obstacle, startsPassable: true))
+            foreach (GridPosition neighbour in position.NorthSouthEastWestNeighbors().Where(level.InBounds))
             {
                 if (!visited.Add(neighbour) || !level.GetUnderground(neighbour, carrier).CarriesFlow || IsClosedValveBoundary(level, position, neighbour, carrier))
                 {

@@ -2,7 +2,7 @@ namespace ReactorMaintenance.Simulation;
 
 internal static class SurfaceCarrierMath
 {
-    public static SurfaceState AddCarrier(SurfaceState surface, ECarrierType carrier, float amount) =>
+    public static SurfaceState AddCarrier(this SurfaceState surface, ECarrierType carrier, float amount) =>
         carrier switch
         {
             ECarrierType.Fuel => surface with { Fuel = surface.Fuel + amount },
