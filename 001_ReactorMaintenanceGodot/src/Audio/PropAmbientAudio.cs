@@ -70,7 +70,7 @@ public sealed class PropAmbientAudio
 			}
 
 			PropState? prop = level.GetProp(position);
-			if (prop is not null && prop.Type == EPropType.PipeSupport && prop.IsEnabled)
+			if (prop is not null && prop.Type == EPropType.Flow && prop.IsEnabled)
 			{
 				yield return new SLoop(FlowSfx(prop.Carrier), $"prop-flow-{position.X}-{position.Y}-{prop.Carrier}", position);
 			}
@@ -78,7 +78,7 @@ public sealed class PropAmbientAudio
 			{
 				yield return new SLoop(SfxId.FireCrackle, $"prop-fire-{position.X}-{position.Y}", position);
 			}
-			else if (prop is not null && prop.Type == EPropType.AseTerminal && prop.Active && level.IsPowered(position))
+			else if (prop is not null && prop.Type == EPropType.AllSeeingEyeTerminal && prop.Active && level.IsPowered(position))
 			{
 				yield return new SLoop(SfxId.AseTerminalHum, $"prop-ase-{position.X}-{position.Y}", position);
 			}
@@ -89,7 +89,7 @@ public sealed class PropAmbientAudio
 			yield return new SLoop(FlowSfx(leak.Carrier), $"leak-{leak.Carrier}-{leak.UndergroundPosition.X}-{leak.UndergroundPosition.Y}", leak.AccessPosition);
 		}
 
-		if (level.Global.LevelState == ELevelState.SequenceReady)
+		if (level.Global.LevelState == ELevelState.Ready)
 		{
 			foreach (ReactorState reactor in level.Reactors.Where(reactor => reactor.Ready && !reactor.Activated && IsAudibleFromRobot(level, reactor.ControlPosition)))
 			{

@@ -18,7 +18,7 @@ public partial class CellInspector : PanelContainer
         m_Text = GetNode<Label>("Body/TextScroll/Text");
     }
 
-    public void SetCellInfo(LevelState? level, GridPosition? position, bool canSeeUnderground, bool showFullDetails = false)
+    public void SetCellInfo(LevelState? level, GridPosition? position, bool canSeeUnderground = false, bool showFullDetails = false)
     {
         var safePosition = position ?? new GridPosition(-1, -1);
         if (level == null || position == null || !level.InBounds(safePosition))
@@ -94,7 +94,7 @@ public partial class CellInspector : PanelContainer
         }
 
         sb.AppendLine($"Prop: {prop.SwitchState} {prop.Type} - {prop.Carrier}");
-        if (prop.Type == EPropType.RemedyStation)
+        if (prop.Type == EPropType.RemedySupply)
         {
             sb.AppendLine($"  RemedyType: {prop.RemedyType}");
         }
@@ -178,14 +178,14 @@ public partial class CellInspector : PanelContainer
         {
             EPropType.Flow => $"{prop.Carrier} Flow {prop.SwitchState}",
             EPropType.Consumer => $"Consumer {prop.SwitchState}",
-            EPropType.Valve => $"{prop.Carrier} Valve {(prop.IsOpen ? "Open" : "Closed")}",
+            EPropType.IsolationValve => $"{prop.Carrier} Valve {(prop.IsOpen ? "Open" : "Closed")}",
             EPropType.SprinklerControl => $"Sprinkler Control {prop.SwitchState}",
             EPropType.SprinklerValve => $"Sprinkler Valve -> {FormatPosition(prop.OutletPosition)}",
             EPropType.Door => $"Door {prop.DoorState}",
-            EPropType.AllSeeingEye => prop.Active ? "All-Seeing-Eye Active" : "All-Seeing-Eye",
+            EPropType.AllSeeingEyeTerminal => prop.Active ? "All-Seeing-Eye Active" : "All-Seeing-Eye",
             EPropType.ReactorControl => $"Reactor Control {prop.ReactorId}",
-            EPropType.RemedyStation => prop.Depleted ? $"{prop.RemedyType} Empty" : $"{prop.RemedyType} Supply",
-            EPropType.OpenFlame => "Open Flame",
+            EPropType.RemedySupply => prop.Depleted ? $"{prop.RemedyType} Empty" : $"{prop.RemedyType} Supply",
+            EPropType.Fire => "Open Flame",
             _ => prop.Type.ToString()
         };
     }
@@ -199,7 +199,7 @@ public partial class CellInspector : PanelContainer
             ("Electricity", prop.ElectricityServiceState)
         };
 
-        return string.Join(", ", services.Where(e => e.Item2 != EConsumerServiceState.NotNeeded).Select(e => $"{e.Item1} {e.Item2}"));
+        return string.Join(", ", services.Where(e => e.Item2 != EConsumerServiceState.Unknown).Select(e => $"{e.Item1} {e.Item2}"));
     }
 
     private static string FormatUnderground(LevelState level, GridPosition position)

@@ -115,7 +115,7 @@ public partial class AllSeeingEyeOverlay : Control
 
     private void UpdateInspector(GridPosition? position)
     {
-        m_Inspector?.SetCellInfo(m_Level, position, true, showEmpty: false);
+        m_Inspector?.SetCellInfo(m_Level, position, true, showFullDetails: false);
     }
 
     private void BindLayerButtons()
@@ -328,7 +328,7 @@ public partial class AllSeeingEyeOverlay : Control
 
             foreach (var leak in m_Level.Leaks.Where(leak => !leak.Repaired))
             {
-                DrawMarker(layout.CellRect(leak.AccessPosition), EAllSeeingEyeMarker.Leak, CarrierColor(leak.Carrier), true, EPropPowerStatus.None);
+                DrawMarker(layout.CellRect(leak.AccessPosition), EAllSeeingEyeMarker.Fire, CarrierColor(leak.Carrier), true, EPropPowerStatus.None);
             }
 
             DrawRobot(layout);
@@ -376,7 +376,7 @@ public partial class AllSeeingEyeOverlay : Control
                 DrawCircle(layout.CellCenter(position), Math.Max(3.0f, layout.CellSize * 0.08f), pipeColor);
                 if (cell.State == EUndergroundState.Leaking)
                 {
-                    DrawMarker(layout.CellRect(position), EAllSeeingEyeMarker.Pipe, c_LeakColor, true, EPropPowerStatus.None);
+                    DrawMarker(layout.CellRect(position), EAllSeeingEyeMarker.Source, c_LeakColor, true, EPropPowerStatus.None);
                 }
             }
 
@@ -391,7 +391,7 @@ public partial class AllSeeingEyeOverlay : Control
 
             foreach (var leak in m_Level.Leaks.Where(leak => !leak.Repaired && leak.Carrier == carrier))
             {
-                DrawMarker(layout.CellRect(leak.AccessPosition), EAllSeeingEyeMarker.Leak, pipeColor, true, EPropPowerStatus.None);
+                DrawMarker(layout.CellRect(leak.AccessPosition), EAllSeeingEyeMarker.Fire, pipeColor, true, EPropPowerStatus.None);
             }
 
             DrawRobot(layout);
@@ -416,10 +416,10 @@ public partial class AllSeeingEyeOverlay : Control
 
             return prop.Type switch
             {
-                EPropType.Pipe => prop.Carrier == carrier,
-                EPropType.Valve => prop.Carrier == carrier,
-                EPropType.Conveyor => m_Level.GetUnderground(position, carrier).IsPresent,
-                EPropType.ElectricConsumer => m_Level.GetUnderground(position, carrier).IsPresent,
+                EPropType.Flow => prop.Carrier == carrier,
+                EPropType.IsolationValve => prop.Carrier == carrier,
+                EPropType.Consumer => m_Level.GetUnderground(position, carrier).IsPresent,
+                EPropType.ReactorControl => m_Level.GetUnderground(position, carrier).IsPresent,
                 _ => false
             };
         }
@@ -438,15 +438,15 @@ public partial class AllSeeingEyeOverlay : Control
 
             switch (marker)
             {
-                case EAllSeeingEyeMarker.Pipe:
+                case EAllSeeingEyeMarker.Source:
                     DrawCircle(center, radius, drawColor);
                     DrawCircle(center, radius * 0.45f, c_BackgroundColor);
                     break;
-                case EAllSeeingEyeMarker.Valve:
+                case EAllSeeingEyeMarker.IsolationValve:
                     DrawRect(rect, drawColor);
                     DrawRect(Inset(rect, 0.25f), c_BackgroundColor);
                     break;
-                case EAllSeeingEyeMarker.Rod:
+                case EAllSeeingEyeMarker.ReactorControl:
                     DrawPolygon(Diamond(center, radius), [drawColor]);
                     break;
                 case EAllSeeingEyeMarker.Consumer:
@@ -457,23 +457,23 @@ public partial class AllSeeingEyeOverlay : Control
                     DrawPolygon(Triangle(center, radius), [drawColor]);
                     DrawLine(new Vector2(center.X - radius, center.Y + radius), new Vector2(center.X + radius, center.Y - radius), c_BackgroundColor, Math.Max(2.0f, rect.Size.X * 0.08f));
                     break;
-                case EAllSeeingEyeMarker.Sprinkler:
+                case EAllSeeingEyeMarker.SprinklerValve:
                     DrawCircle(center, radius, drawColor, false, Math.Max(2.0f, rect.Size.X * 0.08f));
                     DrawLine(new Vector2(center.X - radius, center.Y), new Vector2(center.X + radius, center.Y), drawColor, Math.Max(2.0f, rect.Size.X * 0.08f));
                     DrawLine(new Vector2(center.X, center.Y - radius), new Vector2(center.X, center.Y + radius), drawColor, Math.Max(2.0f, rect.Size.X * 0.08f));
                     break;
-                case EAllSeeingEyeMarker.SprinkleControl:
+                case EAllSeeingEyeMarker.SprinklerControl:
                     DrawArc(center, radius, Mathf.Pi, Mathf.Tau, 18, drawColor, Math.Max(2.0f, rect.Size.X * 0.08f));
                     break;
-                case EAllSeeingEyeMarker.Leak:
+                case EAllSeeingEyeMarker.Fire:
                     DrawLine(new Vector2(center.X - radius, center.Y), new Vector2(center.X + radius, center.Y), drawColor, Math.Max(2.0f, rect.Size.X * 0.12f));
                     DrawLine(new Vector2(center.X, center.Y - radius), new Vector2(center.X, center.Y + radius), drawColor, Math.Max(2.0f, rect.Size.X * 0.12f));
                     break;
-                case EAllSeeingEyeMarker.TerminalControl:
+                case EAllSeeingEyeMarker.Terminal:
                     DrawPolygon(Diamond(center, radius), [drawColor]);
                     DrawCircle(center, radius * 0.42f, c_BackgroundColor);
                     break;
-                case EAllSeeingEyeMarker.RemedyGate:
+                case EAllSeeingEyeMarker.RemedySupply:
                     DrawLine(new Vector2(rect.Position.X, center.Y), new Vector2(rect.End.X, center.Y), drawColor, Math.Max(3.0f, rect.Size.X * 0.12f));
                     break;
             }
@@ -562,7 +562,7 @@ public partial class AllSeeingEyeOverlay : Control
             }
 
             var prop = m_Level.GetProp(position);
-            if (prop.Type != EPropType.Empty)
+            if (prop.Type != EPropType.None)
             {
                 labelEntries.Add(PropLabel(prop));
             }
@@ -698,17 +698,17 @@ public partial class AllSeeingEyeOverlay : Control
         {
             return prop.Type switch
             {
-                EPropType.Pipe => CarrierColor(prop.Carrier),
-                EPropType.Conveyor => new Color(0.52f, 0.70f, 1.00f, 1.0f),
-                EPropType.ManualTransfer => new Color(0.76f, 0.56f, 1.00f, 1.0f),
-                EPropType.TerminalInterface => new Color(0.28f, 1.00f, 0.76f, 1.0f),
-                EPropType.Valve => CarrierColor(prop.Carrier),
+                EPropType.Flow => CarrierColor(prop.Carrier),
+                EPropType.Consumer => new Color(0.52f, 0.70f, 1.00f, 1.0f),
+                EPropType.Junction => new Color(0.76f, 0.56f, 1.00f, 1.0f),
+                EPropType.AllSeeingEyeTerminal => new Color(0.28f, 1.00f, 0.76f, 1.0f),
+                EPropType.IsolationValve => CarrierColor(prop.Carrier),
                 EPropType.SprinklerControl => new Color(0.18f, 0.84f, 1.00f, 1.0f),
                 EPropType.SprinklerValve => new Color(0.20f, 0.58f, 0.90f, 1.0f),
                 EPropType.RemedySupply => new Color(0.46f, 0.95f, 0.52f, 1.0f),
-                EPropType.ElectricConsumer => new Color(1.00f, 0.32f, 0.34f, 1.0f),
+                EPropType.ReactorControl => new Color(1.00f, 0.32f, 0.34f, 1.0f),
                 EPropType.Door => new Color(0.90f, 0.72f, 0.42f, 1.0f),
-                EPropType.OpenFlame => new Color(1.00f, 0.38f, 0.10f, 1.0f),
+                EPropType.Fire => new Color(1.00f, 0.38f, 0.10f, 1.0f),
                 _ => Colors.Gray
             };
         }
@@ -717,17 +717,17 @@ public partial class AllSeeingEyeOverlay : Control
         {
             return prop.Type switch
             {
-                EPropType.Pipe => $"{prop.Carrier} Flow",
-                EPropType.Conveyor => "Consumer",
-                EPropType.ManualTransfer => "Junction",
-                EPropType.TerminalInterface => "Eye Terminal",
-                EPropType.Valve => $"{prop.Carrier} Valve",
+                EPropType.Flow => $"{prop.Carrier} Flow",
+                EPropType.Consumer => "Consumer",
+                EPropType.Junction => "Junction",
+                EPropType.AllSeeingEyeTerminal => "Eye Terminal",
+                EPropType.IsolationValve => $"{prop.Carrier} Valve",
                 EPropType.SprinklerControl => "Sprinkler Control",
                 EPropType.SprinklerValve => "Sprinkler Valve",
                 EPropType.RemedySupply => $"{prop.RemedyType} Supply",
-                EPropType.ElectricConsumer => "Reactor Control",
+                EPropType.ReactorControl => "Reactor Control",
                 EPropType.Door => "Door",
-                EPropType.OpenFlame => "Open Flame",
+                EPropType.Fire => "Open Flame",
                 _ => prop.Type.ToString()
             };
         }

@@ -61,7 +61,7 @@ public sealed class GameSession
 
         LastPulseSteps = trace.Steps;
         LastPulseFeedback = CreatePulseFeedback(LevelState);
-        if (LevelState.Global.LevelState is ELevelState.WonFinish or ELevelState.LostHazard)
+        if (LevelState.Global.LevelState is ELevelState.Won or ELevelState.Lost)
         {
             OnPulseAdvanced();
             return true;
@@ -74,7 +74,7 @@ public sealed class GameSession
 
     public bool InteractProp(GridPosition targetPosition)
     {
-        if (LevelState!.Global.LevelState is ELevelState.WonFinish or ELevelState.LostHazard)
+        if (LevelState!.Global.LevelState is ELevelState.Won or ELevelState.Lost)
         {
             return false;
         }
@@ -89,7 +89,7 @@ public sealed class GameSession
         {
             LevelStateChanged?.Invoke(this);
             CheckOutcome();
-            return LevelState.Global.LevelState is ELevelState.WonFinish or ELevelState.LostHazard;
+            return LevelState.Global.LevelState is ELevelState.Won or ELevelState.Lost;
         }
 
         OnPulseAdvanced();
@@ -98,7 +98,7 @@ public sealed class GameSession
 
     public bool ConfigureJunction(GridPosition targetPosition, int junctionMode)
     {
-        if (LevelState!.Global.LevelState is ELevelState.WonFinish or ELevelState.LostHazard)
+        if (LevelState!.Global.LevelState is ELevelState.Won or ELevelState.Lost)
         {
             return false;
         }
@@ -113,7 +113,7 @@ public sealed class GameSession
         {
             LevelStateChanged?.Invoke(this);
             CheckOutcome();
-            return LevelState.Global.LevelState is ELevelState.WonFinish or ELevelState.LostHazard;
+            return LevelState.Global.LevelState is ELevelState.Won or ELevelState.Lost;
         }
 
         OnPulseAdvanced();
@@ -127,7 +127,7 @@ public sealed class GameSession
 
     public bool InteractLeak(ECarrierType carrier, bool useRemedy, GridPosition? targetPosition)
     {
-        if (LevelState!.Global.LevelState is ELevelState.WonFinish or ELevelState.LostHazard)
+        if (LevelState!.Global.LevelState is ELevelState.Won or ELevelState.Lost)
         {
             return false;
         }
@@ -142,7 +142,7 @@ public sealed class GameSession
         {
             LevelStateChanged?.Invoke(this);
             CheckOutcome();
-            return LevelState.Global.LevelState is ELevelState.WonFinish or ELevelState.LostHazard;
+            return LevelState.Global.LevelState is ELevelState.Won or ELevelState.Lost;
         }
 
         OnPulseAdvanced();
@@ -151,7 +151,7 @@ public sealed class GameSession
 
     public bool ApplyHeatShield()
     {
-        if (LevelState!.Global.LevelState is ELevelState.WonFinish or ELevelState.LostHazard)
+        if (LevelState!.Global.LevelState is ELevelState.Won or ELevelState.Lost)
         {
             return false;
         }
@@ -166,7 +166,7 @@ public sealed class GameSession
         {
             LevelStateChanged?.Invoke(this);
             CheckOutcome();
-            return LevelState.Global.LevelState is ELevelState.WonFinish or ELevelState.LostHazard;
+            return LevelState.Global.LevelState is ELevelState.Won or ELevelState.Lost;
         }
 
         OnPulseAdvanced();
@@ -175,7 +175,7 @@ public sealed class GameSession
 
     public bool ActivateReactor()
     {
-        if (LevelState!.Global.LevelState is ELevelState.WonFinish or ELevelState.LostHazard)
+        if (LevelState!.Global.LevelState is ELevelState.Won or ELevelState.Lost)
         {
             return false;
         }
@@ -314,22 +314,22 @@ public sealed class GameSession
     private static IReadOnlyList<string> CreatePulseFeedback(LevelState level)
     {
         var feedback = new List<string>();
-        if (level.Global.LevelState == ELevelState.WinchActivationReady)
+        if (level.Global.LevelState == ELevelState.Ready)
         {
             feedback.Add("Reactor ready");
         }
 
-        if (level.Props.Any(prop => prop.Type == EPropType.Fuel && prop.ServiceStateFor(ECarrierType.Fuel) == EConsumerServiceState.Starved))
+        if (level.Props.Any(prop => prop.Type == EPropType.Consumer && prop.ServiceStateFor(ECarrierType.Fuel) == EConsumerServiceState.Starved))
         {
             feedback.Add("Fuel consumer starved");
         }
 
-        if (level.Props.Any(prop => prop.Type == EPropType.Fuel && prop.ServiceStateFor(ECarrierType.Water) == EConsumerServiceState.Starved))
+        if (level.Props.Any(prop => prop.Type == EPropType.Consumer && prop.ServiceStateFor(ECarrierType.Water) == EConsumerServiceState.Starved))
         {
             feedback.Add("Water consumer starved");
         }
 
-        if (level.Props.Any(prop => prop.Type == EPropType.Fuel && prop.ServiceStateFor(ECarrierType.Electricity) == EConsumerServiceState.Starved))
+        if (level.Props.Any(prop => prop.Type == EPropType.Consumer && prop.ServiceStateFor(ECarrierType.Electricity) == EConsumerServiceState.Starved))
         {
             feedback.Add("Electricity consumer starved");
         }
@@ -349,11 +349,11 @@ public sealed class GameSession
 
     private void CheckOutcome()
     {
-        if (LevelState!.Global.LevelState == ELevelState.WonFinish)
+        if (LevelState!.Global.LevelState == ELevelState.Won)
         {
             LevelWon?.Invoke(this);
         }
-        else if (LevelState.Global.LevelState == ELevelState.LostHazard)
+        else if (LevelState.Global.LevelState == ELevelState.Lost)
         {
             LevelLost?.Invoke(this);
         }

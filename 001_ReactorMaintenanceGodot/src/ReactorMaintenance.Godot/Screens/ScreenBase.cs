@@ -20,10 +20,13 @@ public abstract partial class ScreenBase : Control
         string text,
         Action pressed,
         string tooltip = "",
-        bool disabled = false)
+        bool disabled = false,
+        bool focusFirst = true)
     {
         button.Configure(text, tooltip, disabled);
         button.Pressed += pressed;
+        if (focusFirst)
+            button.GrabFocus();
     }
 
     protected async void CloseThen(Action action)

@@ -39,11 +39,11 @@ public partial class ForecastList : PanelContainer
     private static void ApplyForecastColor(Label label, EForecastKind kind)
     {
         var color = kind switch {
-            EForecastKind.Critical => new Color(1.0f, 0.36f, 0.32f),
-            EForecastKind.Warning => new Color(1.0f, 0.6f, 0.2f),
-            EForecastKind.Leak => new Color(1.0f, 0.8f, 0.2f),
-            EForecastKind.Environmental => new Color(0.6f, 0.8f, 1.0f),
-            EForecastKind.Positive => new Color(0.45f, 1.0f, 0.58f),
+            EForecastKind.TerminalLoss => new Color(1.0f, 0.36f, 0.32f),
+            EForecastKind.ConsumerStarved => new Color(1.0f, 0.6f, 0.2f),
+            EForecastKind.StructuralIntegrity => new Color(1.0f, 0.8f, 0.2f),
+            EForecastKind.HazardGrowth => new Color(0.6f, 0.8f, 1.0f),
+            EForecastKind.ReactorReady => new Color(0.45f, 1.0f, 0.58f),
             _ => Colors.White,
         };
         label.AddThemeColorOverride("font_color", color);

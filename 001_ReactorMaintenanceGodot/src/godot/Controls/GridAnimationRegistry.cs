@@ -11,16 +11,16 @@ public static class GridAnimationRegistry
     public static GridAnimationDescriptor DescriptorFor(PropState prop)
     {
         return prop.Type switch {
-            EPropType.Pipe => Loop($"res://Assets/Grid/Props/flow_{CarrierKey(prop.Carrier)}_{SwitchKey(prop)}.png", 6.0f),
+            EPropType.Flow => Loop($"res://Assets/Grid/Props/flow_{CarrierKey(prop.Carrier)}_{SwitchKey(prop)}.png", 6.0f),
             EPropType.Consumer => Loop($"res://Assets/Grid/Props/consumer_{ConsumerKey(prop)}.png", 6.0f),
             EPropType.Junction => Loop("res://Assets/Grid/Props/junction.png", 5.0f),
             EPropType.Door => GridAnimationDescriptor.Static($"res://Assets/Grid/Props/door_{prop.DoorState.ToString().ToLowerInvariant()}.png", 1),
-            EPropType.Terminal => Loop($"res://Assets/Grid/Props/all_seeing_eye_terminal_{(prop.Active ? "active" : "inactive")}.png", 8.0f),
-            EPropType.Valve => Loop($"res://Assets/Grid/Props/valve_{CarrierKey(prop.Carrier)}_{(prop.IsOpen ? "open" : "closed")}.png", 6.0f),
+            EPropType.AllSeeingEyeTerminal => Loop($"res://Assets/Grid/Props/all_seeing_eye_terminal_{(prop.Active ? "active" : "inactive")}.png", 8.0f),
+            EPropType.IsolationValve => Loop($"res://Assets/Grid/Props/valve_{CarrierKey(prop.Carrier)}_{(prop.IsOpen ? "open" : "closed")}.png", 6.0f),
             EPropType.SprinklerControl => Loop($"res://Assets/Grid/Props/sprinkler_control_{SwitchKey(prop)}.png", 6.0f),
             EPropType.SprinklerValve => Loop($"res://Assets/Grid/Props/sprinkler_valve_{SwitchKey(prop)}.png", 6.0f),
-            EPropType.Remedy => Loop($"res://Assets/Grid/Props/remedy_{RemedyKey(prop.RemedyType)}_{(prop.Depleted ? "depleted" : "available")}.png", 5.0f),
-            EPropType.ReactorControlPanel => Loop($"res://Assets/Grid/Props/reactor_control_{(prop.Active ? "active" : "inactive")}.png", 5.0f),
+            EPropType.RemedySupply => Loop($"res://Assets/Grid/Props/remedy_{RemedyKey(prop.RemedyType)}_{(prop.Depleted ? "depleted" : "available")}.png", 5.0f),
+            EPropType.ReactorControl => Loop($"res://Assets/Grid/Props/reactor_control_{(prop.Active ? "active" : "inactive")}.png", 5.0f),
             EPropType.Fire => Loop("res://Assets/Grid/Props/fire.png", 8.0f),
             _ => null,
         };

@@ -41,17 +41,16 @@ public static class PropRequirementIndicatorSemantics
             case EPropType.Consumer:
                 AddConsumerStates(prop, states);
                 break;
-            case EPropType.BiomassTank:
-            case EPropType.WaterTank:
+            case EPropType.Door:
+            case EPropType.AllSeeingEyeTerminal:
                 if (!level.IsPowered(position)) states.Add(EPropRequirementIndicatorState.MissingElectricity);
                 break;
             case EPropType.ReactorControl:
                 AddReactorControlStates(level, position, prop, states);
                 break;
-            case EPropType.Pipe:
-            case EPropType.InputPipe:
-            case EPropType.Generator:
-            case EPropType.Distributor:
+            case EPropType.Flow:
+            case EPropType.IsolationValve:
+            case EPropType.SprinklerControl:
                 if (!prop.IsEnabled) states.Add(EPropRequirementIndicatorState.Inoperative);
                 break;
         }
@@ -93,7 +92,7 @@ public static class PropRequirementIndicatorSemantics
             return;
         }
 
-        AddReactorCarrierState(level, position, ECarrierType.Biomass, level.RequiredFuelConsumers,
+        AddReactorCarrierState(level, position, ECarrierType.Fuel, level.RequiredFuelConsumers,
             EPropRequirementIndicatorState.MissingFuel, states);
         AddReactorCarrierState(level, position, ECarrierType.Water, level.RequiredWaterConsumers,
             EPropRequirementIndicatorState.MissingWater, states);
@@ -127,7 +126,7 @@ public static class PropRequirementIndicatorSemantics
             var prop = level.GetProp(position);
             if (prop is not null &&
                 prop.Type == EPropType.Consumer &&
-                prop.ServiceStateFor(carrier) == EConsumerServiceState.Serviced)
+                prop.ServiceStateFor(carrier) == EConsumerServiceState.Producing)
                 count++;
         }
 

@@ -22,6 +22,7 @@ public partial class AppController : Control
         m_Settings = m_SettingsService.Load();
         ApplySettings();
         AddChild(new MusicPlayer());
+        AddChild(new SfxPlayer());
         ShowSplash();
     }
 

@@ -156,17 +156,17 @@ namespace ReactorMaintenance.Godot.Screens
 			m_ActiveLayerSelect = GetNode<OptionButton>("%ActiveLayerSelect");
 			m_ActiveLayerSelect.Clear();
 			m_ActiveLayerSelect.AddItem("Surface", 0);
-			m_ActiveLayerSelect.AddItem("Fuel", (int)ECarrierType.FUEL + 1);
-			m_ActiveLayerSelect.AddItem("Water", (int)ECarrierType.WATER + 1);
-			m_ActiveLayerSelect.AddItem("Electricity", (int)ECarrierType.ELECTRICITY + 1);
+			m_ActiveLayerSelect.AddItem("Fuel", (int)ECarrierType.Fuel + 1);
+			m_ActiveLayerSelect.AddItem("Water", (int)ECarrierType.Water + 1);
+			m_ActiveLayerSelect.AddItem("Electricity", (int)ECarrierType.Electricity + 1);
 			m_ActiveLayerSelect.ItemSelected += index =>
 			{
 				if (m_GridViewport is null) return;
 				m_GridViewport.ActiveUndergroundLayer = index switch
 				{
-					1 => ECarrierType.FUEL,
-					2 => ECarrierType.WATER,
-					3 => ECarrierType.ELECTRICITY,
+					1 => ECarrierType.Fuel,
+					2 => ECarrierType.Water,
+					3 => ECarrierType.Electricity,
 					_ => null
 				};
 				m_GridViewport.QueueRedraw();
@@ -412,7 +412,7 @@ namespace ReactorMaintenance.Godot.Screens
 			}
 
 			SfxPlayer.Instance?.PlayUi(SfxId.LevelWon);
-			ShowOutcomeOverlay(ELevelState.WON_INVESTIGATION);
+			ShowOutcomeOverlay(ELevelState.Won);
 		}
 
 		private void OnLevelLost(GameSession sender)
@@ -423,7 +423,7 @@ namespace ReactorMaintenance.Godot.Screens
 			}
 
 			SfxPlayer.Instance?.PlayUi(SfxId.LevelLost);
-			ShowOutcomeOverlay(ELevelState.LOST_REACTOR_STATE);
+			ShowOutcomeOverlay(ELevelState.Lost);
 		}
 
 		private void ShowOutcomeOverlay(ELevelState state)
@@ -446,7 +446,7 @@ namespace ReactorMaintenance.Godot.Screens
 				AnchorBottom = 1.0f
 			};
 
-			if (state == ELevelState.WON_INVESTIGATION)
+			if (state == ELevelState.Won)
 			{
 				m_App.RecordCurrentLevelWin();
 				WinOverlay overlay = ResourceLoader.Load<PackedScene>("res://Scenes/WinOverlay.tscn").Instantiate<WinOverlay>();
@@ -559,29 +559,29 @@ namespace ReactorMaintenance.Godot.Screens
 
 			GridPosition position = new(cell.X, cell.Y);
 			EditorToolCommand command = CurrentEditorCommand();
-			if (command.Tool is EEditorTool.ROBOT or EEditorTool.OBELISK)
+			if (command.Tool is EEditorTool.Floor or EEditorTool.Wall)
 			{
-				EEditorTool swappedTool = command.Tool == EEditorTool.ROBOT ? EEditorTool.OBELISK : EEditorTool.ROBOT;
+				EEditorTool swappedTool = command.Tool == EEditorTool.Floor ? EEditorTool.Wall : EEditorTool.Floor;
 				m_Session.ApplyEditorTool(position, command with { Tool = swappedTool });
 				SetEditorStatus(CurrentValidationText());
 				return;
 			}
 
-			if (command.Tool == EEditorTool.UNDERGROUND_REMOVE)
+			if (command.Tool == EEditorTool.Underground)
 			{
 				LevelEditor.EditResult result = m_Session.TryDeleteEditorUnderground(position, command.Carrier);
 				SetEditorStatus(result.Success ? CurrentValidationText() : result.Reason);
 				return;
 			}
 
-			if (command.Tool == EEditorTool.STRUCTURAL_INTEGRITY)
+			if (command.Tool == EEditorTool.StructuralIntegrity)
 			{
 				m_Session.ApplyEditorTool(position, command with { StructuralIntegrity = Balancing.Current.MaxStructuralIntegrity });
 				SetEditorStatus(StructuralIntegritySummary(position, command.Carrier));
 				return;
 			}
 
-			if (command.Tool == EEditorTool.LEAK_REMOVE)
+			if (command.Tool == EEditorTool.Leak)
 			{
 				LevelEditor.EditResult result = m_Session.TryDeleteEditorLeak(position, command.Carrier);
 				SetEditorStatus(result.Success ? CurrentValidationText() : result.Reason);
@@ -607,13 +607,13 @@ namespace ReactorMaintenance.Godot.Screens
 
 			GridPosition targetPosition = new(cell.X, cell.Y);
 			PropState prop = m_Session.LevelState.GetProp(targetPosition);
-			if (prop.Type == EPropType.JUNCTION_VALVE)
+			if (prop.Type == EPropType.Junction)
 			{
 				ShowJunctionOverlay(targetPosition);
 				return;
 			}
 
-			m_OpenTerminalOverlayAfterPulse = m_Session.LevelState.InBounds(targetPosition) && prop.Type == EPropType.ALL_SEEING_EYE_TERMINAL;
+			m_OpenTerminalOverlayAfterPulse = m_Session.LevelState.InBounds(targetPosition) && prop.Type == EPropType.AllSeeingEyeTerminal;
 			m_PulsePlaybackStartSnapshot = m_Session.LevelState;
 			PlayActionSound(m_Session.LevelState, targetPosition, prop);
 			RunAction(() => m_Session.InteractProp(targetPosition));
@@ -876,7 +876,7 @@ namespace ReactorMaintenance.Godot.Screens
 
 			m_OpenTerminalOverlayAfterPulse = false;
 			ELevelState state = m_Session.LevelState.Global.LevelState;
-			if (state is ELevelState.WON_INVESTIGATION or ELevelState.LOST_REACTOR_STATE)
+			if (state is ELevelState.Won or ELevelState.Lost)
 			{
 				return;
 			}
@@ -929,8 +929,8 @@ namespace ReactorMaintenance.Godot.Screens
 		{
 			SfxId? sound = state switch
 			{
-				ELevelState.WON_INVESTIGATION => SfxId.LevelWon,
-				ELevelState.LOST_REACTOR_STATE => SfxId.LevelLost,
+				ELevelState.Won => SfxId.LevelWon,
+				ELevelState.Lost => SfxId.LevelLost,
 				_ => null
 			};
 			if (sound is { } id)
@@ -944,10 +944,10 @@ namespace ReactorMaintenance.Godot.Screens
 		{
 			SfxId? sound = prop.Type switch
 			{
-				EPropType.HATCH => prop.IsOpen ? SfxId.ActionHatchClose : SfxId.ActionHatchOpen,
-				EPropType.SPRINKLER_CONTROL => SfxId.ActionSprinklerActivate,
-				EPropType.SPRINKLER_VALVE => prop.RemedyType == ERemedyType.FUELNEUTRALIZER ? SfxId.ActionFuelInfuse : SfxId.ActionWaterInfuse,
-				EPropType.REACTOR_CONTROL when level.Reactors.Any(reactor => reactor.ControlPosition == position && reactor.Ready) => SfxId.ActionReactorActivate,
+				EPropType.Door => prop.IsOpen ? SfxId.ActionIsolationValveClose : SfxId.ActionIsolationValveOpen,
+				EPropType.SprinklerControl => SfxId.ActionSprinklerActivate,
+				EPropType.SprinklerValve => prop.RemedyType == ERemedyType.FuelNeutralizer ? SfxId.ActionRemedyPickup : SfxId.ActionSprinklerActivate,
+				EPropType.ReactorControl when level.Reactors.Any(reactor => reactor.ControlPosition == position && reactor.Ready) => SfxId.ActionReactorActivate,
 				_ => null
 			};
 			if (sound is { } id)
@@ -970,8 +970,8 @@ namespace ReactorMaintenance.Godot.Screens
 		{
 			return new EditorToolCommand
 			{
-				Tool = SelectedEnum(m_ToolSelect, EEditorTool.CLEAR),
-				Carrier = SelectedEnum(m_CarrierSelect, ECarrierType.FUEL),
+				Tool = SelectedEnum(m_ToolSelect, EEditorTool.Cursor),
+				Carrier = SelectedEnum(m_CarrierSelect, ECarrierType.Fuel),
 				RemedyType = SelectedEnum(m_RemedySelect, default(ERemedyType)),
 				RequiredConsumers = SelectedRequiredConsumers(),
 				StructuralIntegrity = SelectedIntegrity()
@@ -992,8 +992,8 @@ namespace ReactorMaintenance.Godot.Screens
 		{
 			return command.Tool switch
 			{
-				EEditorTool.REQUIRED_CONSUMER_COUNT => RequiredConsumerSummary(),
-				EEditorTool.STRUCTURAL_INTEGRITY => StructuralIntegritySummary(position, command.Carrier),
+				EEditorTool.RequiredConsumers => RequiredConsumerSummary(),
+				EEditorTool.StructuralIntegrity => StructuralIntegritySummary(position, command.Carrier),
 				_ => CurrentValidationText()
 			};
 		}
@@ -1024,7 +1024,7 @@ namespace ReactorMaintenance.Godot.Screens
 			}
 
 			LevelState level = m_Session.LevelState;
-			return $"Required consumers (carrier {SelectedEnum(m_CarrierSelect, ECarrierType.FUEL)}) - Fuel {level.RequiredFuelConsumers}, Water {level.RequiredWaterConsumers}, Electricity {level.RequiredElectricityConsumers}";
+			return $"Required consumers (carrier {SelectedEnum(m_CarrierSelect, ECarrierType.Fuel)}) - Fuel {level.RequiredFuelConsumers}, Water {level.RequiredWaterConsumers}, Electricity {level.RequiredElectricityConsumers}";
 		}
 
 		private void UpdateRequiredConsumersInput()
@@ -1035,12 +1035,12 @@ namespace ReactorMaintenance.Godot.Screens
 			}
 
 			LevelState level = m_Session.LevelState;
-			int maxConsumers = level.Props.Count(prop => prop.Type == EPropType.CONSUMER);
-			int currentCount = SelectedEnum(m_CarrierSelect, ECarrierType.FUEL) switch
+			int maxConsumers = level.Props.Count(prop => prop.Type == EPropType.Consumer);
+			int currentCount = SelectedEnum(m_CarrierSelect, ECarrierType.Fuel) switch
 			{
-				ECarrierType.FUEL => level.RequiredFuelConsumers,
-				ECarrierType.WATER => level.RequiredWaterConsumers,
-				ECarrierType.ELECTRICITY => level.RequiredElectricityConsumers,
+				ECarrierType.Fuel => level.RequiredFuelConsumers,
+				ECarrierType.Water => level.RequiredWaterConsumers,
+				ECarrierType.Electricity => level.RequiredElectricityConsumers,
 				_ => 0
 			};
 			m_RequiredConsumersInput.MaxValue = maxConsumers;
@@ -1070,34 +1070,34 @@ namespace ReactorMaintenance.Godot.Screens
 		{
 			return tool switch
 			{
-				EEditorTool.TERMINAL => "Eye Terminal",
-				EEditorTool.ISOLATION_VALVE => "Isolation Valve",
-				EEditorTool.REMEDY_SUPPLY => "Remedy Supply",
-				EEditorTool.REACTOR_CONTROL => "Reactor Control",
-				EEditorTool.SPRINKLER_CONTROL => "Sprinkler Control",
-				EEditorTool.SPRINKLER_VALVE => "Sprinkler Valve",
-				EEditorTool.SURFACE_HAZARD => "Surface Hazard",
-				EEditorTool.FIRE => "Fire",
-				EEditorTool.PROP_STATE => "Prop State",
-				EEditorTool.REQUIRED_CONSUMER_COUNT => "Required Consumers",
-				EEditorTool.STRUCTURAL_INTEGRITY => "Structural Integrity",
+				EEditorTool.AllSeeingEyeTerminal => "Eye Terminal",
+				EEditorTool.IsolationValve => "Isolation Valve",
+				EEditorTool.RemedySupply => "Remedy Supply",
+				EEditorTool.ReactorControl => "Reactor Control",
+				EEditorTool.SprinklerControl => "Sprinkler Control",
+				EEditorTool.SprinklerValve => "Sprinkler Valve",
+				EEditorTool.SurfaceHazard => "Surface Hazard",
+				EEditorTool.Fire => "Fire",
+				EEditorTool.PropState => "Prop State",
+				EEditorTool.RequiredConsumers => "Required Consumers",
+				EEditorTool.StructuralIntegrity => "Structural Integrity",
 				_ => tool.ToString()
 			};
 		}
 
 		private static bool IsPropEditorTool(EEditorTool tool)
 		{
-			return tool is EEditorTool.HATCH or
-				EEditorTool.TERMINAL or
-				EEditorTool.CONSUMER or
-				EEditorTool.ISOLATION_VALVE or
-				EEditorTool.TELEPORT or
-				EEditorTool.REMEDY_SUPPLY or
-				EEditorTool.REACTOR_CONTROL or
-				EEditorTool.SPRINKLER_CONTROL or
-				EEditorTool.SPRINKLER_VALVE or
-				EEditorTool.SLUICE_VALVE or
-				EEditorTool.JUNCTION_VALVE;
+			return tool is EEditorTool.Door or
+				EEditorTool.AllSeeingEyeTerminal or
+				EEditorTool.Consumer or
+				EEditorTool.IsolationValve or
+				EEditorTool.Fire or
+				EEditorTool.RemedySupply or
+				EEditorTool.ReactorControl or
+				EEditorTool.SprinklerControl or
+				EEditorTool.SprinklerValve or
+				EEditorTool.Flow or
+				EEditorTool.Junction;
 		}
 
 		private bool IsEditModeActive => m_EditControlsAvailable && m_EditMode;

@@ -78,8 +78,8 @@ public static class PulseVisualEffectDetector
 
     static readonly ECarrierType[] s_Carriers =
     {
-        ECarrierType.MedicalConduit,
-        ECarrierType.DroneChannel,
-        ECarrierType.AirVent,
+        ECarrierType.Fuel,
+        ECarrierType.Water,
+        ECarrierType.Electricity,
     };
 }
