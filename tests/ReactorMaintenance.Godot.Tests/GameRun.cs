@@ -1,0 +1,41 @@
+using Godot;
+using ReactorMaintenance.Godot;
+
+// The stand-in's engine state is static: one game runs at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Starts the game as example/ does, on the engine stand-in, with its own user:// folder, and plays commands.</summary>
+internal sealed class GameRun : IDisposable
+{
+    public static readonly string GameFolder = FindGameFolder();
+
+    public string UserFolder { get; } = Directory.CreateTempSubdirectory("reactor-user-").FullName;
+
+    /// <summary>Runs the game from its start until the commands end, and returns what the loop answered.</summary>
+    public string Play(string[] features, params string[] commands)
+    {
+        StubHost.Configure(["--path", GameFolder, .. features.SelectMany(feature => new[] { "--feature", feature })]);
+        StubHost.UserPath = UserFolder;
+        using var output = new StringWriter();
+        StubHost.Run(new AppController(), new StringReader(string.Join('\n', commands)), output);
+        return output.ToString();
+    }
+
+    public string Play(params string[] commands) => Play([], commands);
+
+    /// <summary>The click command that aims at the centre of a board cell.</summary>
+    public static string Cell(int x, int y, bool right = false) => $"click GridViewport {x * 48 + 24} {y * 48 + 24}" + (right ? " right" : "");
+
+    public void Dispose() => Directory.Delete(UserFolder, true);
+
+    private static string FindGameFolder()
+    {
+        for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder != null; folder = folder.Parent)
+        {
+            if (Directory.Exists(Path.Combine(folder.FullName, "001_ReactorMaintenanceGodot")))
+                return Path.Combine(folder.FullName, "001_ReactorMaintenanceGodot");
+        }
+
+        throw new DirectoryNotFoundException("001_ReactorMaintenanceGodot");
+    }
+}
