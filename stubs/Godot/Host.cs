@@ -64,7 +64,8 @@ public static class StubHost
     /// <summary>
     /// Adds the main node under the root window and runs frames, reading one command a line until `quit` or the end:
     /// screen | press NAME-OR-TEXT | toggle NAME | select NAME ITEM | set NAME VALUE | click NAME X Y [right] |
-    /// hover NAME X Y | key KEY | wait SECONDS | quit. Every command but screen and quit is followed by a second of frames.
+    /// hover NAME X Y | drag NAME X1 Y1 X2 Y2 (left button held from one point to the other) | key KEY | wait SECONDS |
+    /// quit. Every command but screen and quit is followed by a second of frames.
     /// </summary>
     public static int Run(Node mainNode, TextReader input, TextWriter output)
     {
@@ -171,7 +172,7 @@ public static class StubHost
                 Out.WriteLine($"key {key}");
                 s_Tree.PushInput(new InputEventKey { Keycode = key, Pressed = true });
                 return 1;
-            case "press" or "toggle" or "select" or "set" or "click" or "hover":
+            case "press" or "toggle" or "select" or "set" or "click" or "hover" or "drag":
                 Act(command, words);
                 return 1;
             default:
@@ -183,7 +184,7 @@ public static class StubHost
     static void Act(string command, string[] words)
     {
         // The name is the words left over: "press" takes them all, the others leave their arguments at the end.
-        int arguments = command switch { "select" => words.Length - 1, "set" => 1, "click" => IsButtonWord(words[^1]) ? 3 : 2, "hover" => 2, _ => 0 };
+        int arguments = command switch { "select" => words.Length - 1, "set" => 1, "click" => IsButtonWord(words[^1]) ? 3 : 2, "hover" => 2, "drag" => 4, _ => 0 };
         string name = string.Join(' ', words[..^arguments]);
         string[] rest = words[^arguments..];
         if (name.Length == 0)
@@ -193,6 +194,18 @@ public static class StubHost
         if (control == null)
         {
             Out.WriteLine($"not found: {name}");
+            return;
+        }
+
+        if (command == "drag")
+        {
+            var from = new Vector2((float)Number(rest[0]), (float)Number(rest[1]));
+            var to = new Vector2((float)Number(rest[2]), (float)Number(rest[3]));
+            Out.WriteLine($"dragged {control.Name} {rest[0]},{rest[1]} to {rest[2]},{rest[3]}");
+            Hover(control, from, false);
+            control.DeliverGuiInput(new InputEventMouseButton { Position = from, ButtonIndex = MouseButton.Left, Pressed = true });
+            control.DeliverGuiInput(new InputEventMouseMotion { Position = to });
+            control.DeliverGuiInput(new InputEventMouseButton { Position = to, ButtonIndex = MouseButton.Left, Pressed = false });
             return;
         }
 

@@ -14,10 +14,10 @@ internal sealed class GameRun : IDisposable
     /// <summary>Runs the game from its start until the commands end, and returns what the loop answered.</summary>
     public string Play(string[] features, params string[] commands)
     {
-        StubHost.Configure(["--path", GameFolder, .. features.SelectMany(feature => new[] { "--feature", feature })]);
+        StubHost.Configure(["--path", ResFolder, .. features.SelectMany(feature => new[] { "--feature", feature })]);
         StubHost.UserPath = UserFolder;
         using var output = new StringWriter();
-        StubHost.Run(new AppController(), new StringReader(string.Join('\n', commands)), output);
+        StubHost.Run(MainNode(), new StringReader(string.Join('\n', commands)), output);
         return output.ToString();
     }
 
@@ -26,7 +26,31 @@ internal sealed class GameRun : IDisposable
     /// <summary>The click command that aims at the centre of a board cell.</summary>
     public static string Cell(int x, int y, bool right = false) => $"click GridViewport {x * 48 + 24} {y * 48 + 24}" + (right ? " right" : "");
 
-    public void Dispose() => Directory.Delete(UserFolder, true);
+    /// <summary>The res:// folder: the game folder, or the copy that CopyGameData made.</summary>
+    public string ResFolder { get; private set; } = GameFolder;
+
+    /// <summary>Makes the main node of each run: AppController, as example/ does.</summary>
+    public Func<Node> MainNode { get; init; } = () => new AppController();
+
+    /// <summary>Runs on a temporary copy of the game folder's Data from now on, changed first by the caller.</summary>
+    public void CopyGameData(Action<string> change)
+    {
+        ResFolder = Directory.CreateTempSubdirectory("reactor-res-").FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(GameFolder, "Data"), "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(ResFolder, Path.GetRelativePath(GameFolder, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
+        change(Path.Combine(ResFolder, "Data"));
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(UserFolder, true);
+        if (ResFolder != GameFolder)
+            Directory.Delete(ResFolder, true);
+    }
 
     private static string FindGameFolder()
     {

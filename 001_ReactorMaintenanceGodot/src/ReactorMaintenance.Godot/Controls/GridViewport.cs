@@ -143,7 +143,7 @@ public partial class GridViewport : Control
         else if (cell != c_NoCell)
         {
             if (EditorDragEnabled && m_PressedCell != c_NoCell && m_PressedCell != cell)
-                EditorCellDropped?.Invoke(m_PressedCell, cell, DragSourceKind(new GridPosition(m_PressedCell.X, m_PressedCell.Y)));
+                EditorCellDropped?.Invoke(m_PressedCell, cell, LevelEditor.TopmostDragSourceKind(m_Level, new GridPosition(m_PressedCell.X, m_PressedCell.Y)));
             else
                 Click(cell);
         }
@@ -215,20 +215,10 @@ public partial class GridViewport : Control
             OnGridClicked?.Invoke(cell);
     }
 
+    /// <summary>An open door is walked through, not interacted with.</summary>
     private bool IsPropNextToRobot(GridPosition position) =>
-        m_Level!.GetProp(position).Type != EPropType.None && m_Level.Robot.Position.ManhattanDistance(position) == 1;
-
-    /// <summary>What a drag from the cell moves, topmost first, in LevelEditor's order.</summary>
-    private EEditorDragSourceKind DragSourceKind(GridPosition position)
-    {
-        if (m_Level!.Robot.Position == position)
-            return EEditorDragSourceKind.Robot;
-        if (m_Level.Leaks.Any(leak => !leak.Repaired && leak.AccessPosition == position))
-            return EEditorDragSourceKind.LeakAccess;
-        if (m_Level.Leaks.Any(leak => !leak.Repaired && leak.UndergroundPosition == position))
-            return EEditorDragSourceKind.LeakUnderground;
-        return m_Level.GetProp(position).Type != EPropType.None ? EEditorDragSourceKind.Prop : EEditorDragSourceKind.None;
-    }
+        m_Level!.GetProp(position) is { Type: not EPropType.None } prop && !(prop.Type == EPropType.Door && prop.IsOpen)
+        && m_Level.Robot.Position.ManhattanDistance(position) == 1;
 
     private Vector2I CellAt(Vector2 point)
     {

@@ -8,7 +8,7 @@ public partial class MainMenu : ScreenBase
     public async void Configure(AppController app, bool hasContinue)
     {
         ConfigureButton(GetNode<PrimaryButton>("%NewCampaignButton"), "New Campaign", () => CloseThen(app.StartNewCampaign));
-        ConfigureButton(GetNode<PrimaryButton>("%ContinueCampaignButton"), "Continue Campaign", () => CloseThen(app.ShowCampaignLevelSelect), disabled: !hasContinue, tooltip: "No campaign progress exists yet.");
+        ConfigureButton(GetNode<PrimaryButton>("%ContinueCampaignButton"), "Continue Campaign", () => CloseThen(app.ShowCampaignLevelSelect), disabled: !hasContinue, tooltip: hasContinue ? "" : "No campaign progress exists yet.");
         ConfigureButton(GetNode<PrimaryButton>("%TutorialButton"), "Tutorial", () => CloseThen(app.ShowTutorial));
         ConfigureButton(GetNode<PrimaryButton>("%OptionsButton"), "Options", app.ShowOptions);
         await UiChoreography.PlayMenuShow(this);

@@ -37,7 +37,7 @@ public static class JunctionFlowAnalyzer
         var branches = Branches(position)
             .Where(branch => level.InBounds(branch) && level.GetUnderground(branch, prop.Carrier).IsPresent)
             .ToArray();
-        var incoming = branches.Where(branch => ReachesSource(level, branch, position, prop.Carrier)).ToArray();
+        var incoming = branches.Where(branch => LevelValidator.HasSourcePath(level, branch, prop.Carrier, position)).ToArray();
         var outgoing = branches.Except(incoming).ToArray();
 
         if (!level.GetUnderground(position, prop.Carrier).IsPresent)
@@ -67,26 +67,5 @@ public static class JunctionFlowAnalyzer
         yield return new GridPosition(position.X + 1, position.Y);
         yield return new GridPosition(position.X, position.Y + 1);
         yield return new GridPosition(position.X - 1, position.Y);
-    }
-
-    private static bool ReachesSource(LevelState level, GridPosition start, GridPosition junction, ECarrierType carrier)
-    {
-        var visited = new HashSet<GridPosition> { junction, start };
-        var queue = new Queue<GridPosition>([start]);
-        while (queue.Count > 0)
-        {
-            var current = queue.Dequeue();
-            var prop = level.GetProp(current);
-            if (prop.Type == EPropType.Flow && prop.Carrier == carrier)
-                return true;
-
-            foreach (var next in current.NorthSouthEastWestNeighbors())
-            {
-                if (level.InBounds(next) && level.GetUnderground(next, carrier).IsPresent && visited.Add(next))
-                    queue.Enqueue(next);
-            }
-        }
-
-        return false;
     }
 }

@@ -3,10 +3,14 @@ namespace ReactorMaintenance.Simulation;
 public sealed partial class LevelValidator
 {
     /// <summary>Whether the carrier's network joins <paramref name="position"/> to a Flow source of that carrier.</summary>
-    public static bool HasSourcePath(LevelState level, GridPosition position, ECarrierType carrier)
+    public static bool HasSourcePath(LevelState level, GridPosition position, ECarrierType carrier) =>
+        HasSourcePath(level, position, carrier, position);
+
+    /// <summary>The same, without passing through <paramref name="excluded"/>.</summary>
+    internal static bool HasSourcePath(LevelState level, GridPosition position, ECarrierType carrier, GridPosition excluded)
     {
-        var visited = new HashSet<GridPosition> { position };
-        var queue = new Queue<GridPosition>(visited);
+        var visited = new HashSet<GridPosition> { excluded, position };
+        var queue = new Queue<GridPosition>([position]);
         while (queue.Count > 0)
         {
             var current = queue.Dequeue();

@@ -283,7 +283,7 @@ public partial class GenerationScreen : ScreenBase
 		}
 
 		SetMetrics(FormatReport(report));
-		SetBusy(false);
+		SetBusy(false, "Analyzed " + m_CurrentPath);
 	}
 
 	private bool SaveGeneratedLevel()

@@ -121,7 +121,7 @@ public static partial class LevelEditor
         };
     }
 
-    private static EEditorDragSourceKind TopmostDragSourceKind(LevelState level, GridPosition source)
+    public static EEditorDragSourceKind TopmostDragSourceKind(LevelState level, GridPosition source)
     {
         if (!level.InBounds(source))
         {
