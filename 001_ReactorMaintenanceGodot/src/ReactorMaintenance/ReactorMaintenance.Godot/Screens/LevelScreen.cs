@@ -946,7 +946,6 @@ namespace ReactorMaintenance.Godot.Screens
 			{
 				EPropType.Door => prop.IsOpen ? SfxId.ActionIsolationValveClose : SfxId.ActionIsolationValveOpen,
 				EPropType.SprinklerControl => SfxId.ActionSprinklerActivate,
-				EPropType.SprinklerValve => prop.RemedyType == ERemedyType.FuelNeutralizer ? SfxId.ActionRemedyPickup : SfxId.ActionSprinklerActivate,
 				EPropType.ReactorControl when level.Reactors.Any(reactor => reactor.ControlPosition == position && reactor.Ready) => SfxId.ActionReactorActivate,
 				_ => null
 			};
