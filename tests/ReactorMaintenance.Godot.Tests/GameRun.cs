@@ -23,6 +23,9 @@ internal sealed class GameRun : IDisposable
 
     public string Play(params string[] commands) => Play([], commands);
 
+    /// <summary>A command that only lets a second of frames pass (a pulse plays back in 7 x 0.25 s).</summary>
+    public const string Idle = "hover GridViewport 0 0";
+
     /// <summary>The click command that aims at the centre of a board cell.</summary>
     public static string Cell(int x, int y, bool right = false) => $"click GridViewport {x * 48 + 24} {y * 48 + 24}" + (right ? " right" : "");
 

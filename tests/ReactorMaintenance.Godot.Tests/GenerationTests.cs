@@ -6,11 +6,10 @@ public class GenerationTests
     public void TutorialLevelIsGeneratedAnalysedSavedPlayedAndWonThenGeneratedAgain()
     {
         using var game = new GameRun();
-        const string idle = "hover GridViewport 0 0";
 
         var output = game.Play("key Space", "press Tutorial", "press Start Tutorial Level", "set SpinBox 42", "press Use Seed Profile", "screen",
             "press Generate", "wait 2", "screen", "press Analyze", "wait 1", "screen", "press Save JSON", "press New Seed", "press Cancel", "screen",
-            "press Begin", Cell(1, 1), idle, Cell(3, 1), idle, Cell(2, 2), Cell(2, 1), idle, Cell(3, 2), Cell(4, 2), Cell(4, 1), idle, "screen",
+            "press Begin", Cell(1, 1), Idle, Cell(3, 1), Idle, Cell(2, 2), Cell(2, 1), Idle, Cell(3, 2), Cell(4, 2), Cell(4, 1), Idle, "screen",
             "press Generate Again", "screen", "press Back", "screen");
 
         var screens = output.Split("AppController AppController");

@@ -2,11 +2,9 @@ using static GameRun;
 
 public class LevelScreenTests
 {
-    // A command that only lets a second of frames pass (a pulse plays back in 7 x 0.25 s).
-    const string c_Idle = "hover GridViewport 0 0";
     static readonly string[] s_Level1 = ["key Space", "press New Campaign", "press Begin"];
-    static readonly string[] s_Level1Win = [Cell(1, 4), Cell(1, 3), c_Idle, Cell(2, 4), Cell(3, 4), Cell(4, 4), Cell(5, 4), Cell(5, 3), c_Idle,
-        Cell(4, 4), Cell(3, 4), Cell(3, 3), "press CheckButton2", "press ApplyButton", c_Idle, Cell(4, 4), Cell(5, 4), Cell(6, 4), Cell(7, 4), Cell(7, 3), c_Idle];
+    static readonly string[] s_Level1Win = [Cell(1, 4), Cell(1, 3), Idle, Cell(2, 4), Cell(3, 4), Cell(4, 4), Cell(5, 4), Cell(5, 3), Idle,
+        Cell(4, 4), Cell(3, 4), Cell(3, 3), "press CheckButton2", "press ApplyButton", Idle, Cell(4, 4), Cell(5, 4), Cell(6, 4), Cell(7, 4), Cell(7, 3), Idle];
 
     static string Hover(int x, int y) => $"hover GridViewport {x * 48 + 24} {y * 48 + 24}";
 
@@ -34,17 +32,17 @@ public class LevelScreenTests
     public void PropsToggleRemediesArePickedUpAndDoorsOpenOnlyWhenPowered()
     {
         using var game = new GameRun();
-        var output = game.Play([.. s_Level1, Cell(1, 4), Cell(1, 3), c_Idle, Hover(1, 3), "screen",
-            Cell(2, 4), Cell(2, 3), Cell(2, 2), Cell(3, 2), c_Idle, Hover(3, 2), "screen",
-            Cell(2, 3), Cell(2, 4), Cell(3, 4), Cell(4, 4), Cell(5, 4), Cell(6, 4), Cell(6, 5), c_Idle, Cell(5, 4), Cell(5, 3), c_Idle, Hover(5, 3), "screen"]);
+        var output = game.Play([.. s_Level1, Cell(1, 4), Cell(1, 3), Idle, Hover(1, 3), "screen",
+            Cell(2, 4), Cell(2, 3), Cell(2, 2), Cell(3, 2), Idle, Hover(3, 2), "screen",
+            Cell(2, 3), Cell(2, 4), Cell(3, 4), Cell(4, 4), Cell(5, 4), Cell(6, 4), Cell(6, 5), Idle, Cell(5, 4), Cell(5, 3), Idle, Hover(5, 3), "screen"]);
 
         Assert.Contains("Label Text \"Prop: Fuel Flow Enabled\"", output);
         Assert.Contains("Label Text \"Prop: Consumer Disabled\\nService: Fuel Disabled\"", output);
         Assert.Contains("Label Label4 \"Heat shield 1\"", output);
         Assert.Contains("Label Text \"Prop: Fuel Valve Open\"", output);
 
-        var vault = game.Play([.. Level2(game), Cell(3, 3), Cell(4, 3), Cell(5, 3), c_Idle, Hover(5, 3), "screen", Cell(5, 3), Cell(6, 3), Hover(6, 3), "screen",
-            "press Restart Level", Cell(3, 3), Cell(3, 2), Cell(3, 1), c_Idle, Cell(3, 3), Cell(4, 3), Cell(5, 3), c_Idle, Hover(5, 3), "screen"]);
+        var vault = game.Play([.. Level2(game), Cell(3, 3), Cell(4, 3), Cell(5, 3), Idle, Hover(5, 3), "screen", Cell(5, 3), Cell(6, 3), Hover(6, 3), "screen",
+            "press Restart Level", Cell(3, 3), Cell(3, 2), Cell(3, 1), Idle, Cell(3, 3), Cell(4, 3), Cell(5, 3), Idle, Hover(5, 3), "screen"]);
 
         Assert.Contains("Label Text \"Prop: Door Open\\nPower: Powered\"", vault);
         Assert.Contains("Label Text \"Robot: Present\"", vault.Split("hovered GridViewport 312,168")[1].Split("pressed")[0]);
@@ -56,7 +54,7 @@ public class LevelScreenTests
     {
         using var game = new GameRun();
 
-        var output = game.Play([.. Level2(game), Cell(3, 3), Cell(3, 4), Hover(3, 5), "screen", Cell(3, 5), c_Idle, Hover(3, 5), "screen"]);
+        var output = game.Play([.. Level2(game), Cell(3, 3), Cell(3, 4), Hover(3, 5), "screen", Cell(3, 5), Idle, Hover(3, 5), "screen"]);
 
         Assert.Contains("Label Text \"Leak: Water\"", output);
         Assert.Contains("TextScroll\n          Label Text\n", output.Split("clicked GridViewport 168,264")[1]);
@@ -67,8 +65,8 @@ public class LevelScreenTests
     {
         using var game = new GameRun();
 
-        var output = game.Play([.. Level2(game), Cell(2, 2), Cell(2, 1), c_Idle, "screen", "press WaterLayerButton", "hover Output 121 172", "screen",
-            "press CloseButton", "screen", Cell(2, 1), c_Idle, "screen", "key Escape", "screen"]);
+        var output = game.Play([.. Level2(game), Cell(2, 2), Cell(2, 1), Idle, "screen", "press WaterLayerButton", "hover Output 121 172", "screen",
+            "press CloseButton", "screen", Cell(2, 1), Idle, "screen", "key Escape", "screen"]);
 
         var overlays = output.Split("AllSeeingEyeOverlay AllSeeingEyeOverlay");
         Assert.Equal(4, overlays.Length);
@@ -85,9 +83,9 @@ public class LevelScreenTests
     {
         using var game = new GameRun();
 
-        var output = game.Play([.. s_Level1, Cell(1, 4), Cell(1, 3), c_Idle, Cell(2, 4), Cell(3, 4), Cell(4, 4), Cell(5, 4), Cell(5, 3), c_Idle,
+        var output = game.Play([.. s_Level1, Cell(1, 4), Cell(1, 3), Idle, Cell(2, 4), Cell(3, 4), Cell(4, 4), Cell(5, 4), Cell(5, 3), Idle,
             Cell(4, 4), Cell(3, 4), Cell(3, 3), "press CheckButton3", "press CancelButton", "screen", Cell(3, 3), "key Escape", Cell(3, 3), "screen",
-            "press CheckButton2", "press ApplyButton", "screen", c_Idle, "screen"]);
+            "press CheckButton2", "press ApplyButton", "screen", Idle, "screen"]);
 
         var screens = output.Split("AppController AppController");
         Assert.DoesNotContain("JunctionOverlay", screens[1]);
@@ -103,8 +101,8 @@ public class LevelScreenTests
         using var game = new GameRun();
 
         var first = game.Play([.. s_Level1, .. s_Level1Win, "screen", "press Continue", "screen"]);
-        var resumed = game.Play("key Space", "press Continue Campaign", "screen", "press Play", "press Begin", Cell(3, 3), Cell(3, 4), Cell(3, 5), c_Idle,
-            Cell(2, 4), Cell(1, 4), Cell(1, 5), c_Idle, Cell(2, 4), Cell(2, 3), Cell(3, 3), Cell(4, 3), Cell(5, 3), c_Idle, Cell(5, 3), Cell(6, 3), Cell(7, 3), c_Idle,
+        var resumed = game.Play("key Space", "press Continue Campaign", "screen", "press Play", "press Begin", Cell(3, 3), Cell(3, 4), Cell(3, 5), Idle,
+            Cell(2, 4), Cell(1, 4), Cell(1, 5), Idle, Cell(2, 4), Cell(2, 3), Cell(3, 3), Cell(4, 3), Cell(5, 3), Idle, Cell(5, 3), Cell(6, 3), Cell(7, 3), Idle,
             "screen", "press Continue", "screen");
 
         Assert.Contains("WinOverlay WinOverlay\n        Label Title \"Reactor Online\"", first);
@@ -137,7 +135,7 @@ public class LevelScreenTests
     {
         using var game = new GameRun();
 
-        var output = game.Play([.. s_Level1, Cell(1, 4), "press Options", Cell(1, 3), c_Idle, Hover(1, 3), "screen", "press Back", Cell(1, 3), c_Idle, Hover(1, 3), "screen",
+        var output = game.Play([.. s_Level1, Cell(1, 4), "press Options", Cell(1, 3), Idle, Hover(1, 3), "screen", "press Back", Cell(1, 3), Idle, Hover(1, 3), "screen",
             "press Restart Level", Hover(1, 3), "screen", "press Main Menu", "screen"]);
 
         var screens = output.Split("AppController AppController");

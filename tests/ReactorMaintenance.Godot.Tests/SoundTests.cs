@@ -9,7 +9,7 @@ public class SoundTests
         ListeningApp app = null;
         using var game = new GameRun { MainNode = () => app = new ListeningApp() };
 
-        game.Play("key Space", "press New Campaign", "press Begin", GameRun.Cell(1, 4), GameRun.Cell(1, 3), "hover GridViewport 0 0");
+        game.Play("key Space", "press New Campaign", "press Begin", GameRun.Cell(1, 4), GameRun.Cell(1, 3), GameRun.Idle);
 
         var music = app.Heard.Where(sound => sound.StartsWith("Music:")).ToList();
         Assert.Equal("Music:intro.mp3", music[0]);
