@@ -36,6 +36,8 @@ public class LevelEditorTests
 
         var reactor = Apply(EEditorTool.ReactorControl);
         Assert.Equal(new ReactorState { ReactorId = 2, ControlPosition = s_Cell }, reactor.Reactors[^1]);
+        var replaced = Apply(EEditorTool.ReactorControl, new GridPosition(3, 1));
+        Assert.Equal(new ReactorState { ReactorId = 2, ControlPosition = new GridPosition(3, 1) }, replaced.Reactors.Single());
 
         var leak = Apply(EEditorTool.Leak);
         Assert.Equal(new LeakState { Carrier = ECarrierType.Fuel, UndergroundPosition = s_Cell, AccessPosition = s_Cell }, leak.Leaks[^1]);

@@ -125,14 +125,20 @@ public class SimulationEngineTests
         var farProp = m_Engine.InteractPropWithPulseTrace(level, new GridPosition(4, 3));
         var noLeak = m_Engine.InteractLeakWithPulseTrace(level, ECarrierType.Fuel, false, null);
         var noShield = m_Engine.ApplyHeatShieldWithPulseTrace(level);
+        var noRemedy = m_Engine.InteractLeakWithPulseTrace(level.At(2, 3), ECarrierType.Fuel, true, null);
+        var notInteractive = m_Engine.InteractPropWithPulseTrace(TestLevels.Play(TestLevels.Plant.Replace("1,2 robot", "1,2 robot\n2,2 fire")), new GridPosition(2, 2));
+        var toggledAfterRefusal = m_Engine.InteractProp(notInteractive.FinalState, new GridPosition(1, 1));
 
-        Assert.All(new[] { farProp, noLeak, noShield }, trace =>
+        Assert.All(new[] { farProp, noLeak, noShield, noRemedy, notInteractive }, trace =>
         {
             Assert.Equal(0, trace.FinalState.Global.Pulse);
             Assert.Empty(trace.Steps);
         });
         Assert.Equal("PROP OUT OF REACH", farProp.FinalState.Global.Status);
         Assert.Equal("NO REACHABLE LEAK", noLeak.FinalState.Global.Status);
+        Assert.Equal("NO REMEDY", noRemedy.FinalState.Global.Status);
+        Assert.Equal("PROP NOT INTERACTIVE", notInteractive.FinalState.Global.Status);
+        Assert.Equal(1, toggledAfterRefusal.Global.Pulse);
     }
 
     [Fact]

@@ -62,7 +62,7 @@ internal static class PlayerActionSystem
             EPropType.ReactorControl => ActivateReactorControl(level, targetPosition, resolveLengthyAction),
             _ => Refuse(level, "PROP NOT INTERACTIVE")
         };
-        isLengthy = result.Global.Status != "PROP NOT INTERACTIVE";
+        isLengthy = prop.Type is not (EPropType.SprinklerValve or EPropType.Fire);
         return isLengthy && prop.Type != EPropType.ReactorControl
             ? resolveLengthyAction(result)
             : result;
@@ -126,7 +126,7 @@ internal static class PlayerActionSystem
         var result = useRemedy
             ? ApplyElementRemedy(level, leak)
             : RepairLeak(level, leakIndex, leak);
-        return resolveLengthyAction(result);
+        return useRemedy && result.Robot == level.Robot ? result : resolveLengthyAction(result);
     }
 
     public static LevelState ApplyHeatShield(LevelState level, Func<LevelState, LevelState> resolveLengthyAction)

@@ -531,7 +531,7 @@ namespace ReactorMaintenance.Godot.Screens
 			{
 				m_GridViewport?.AnimateRobotMove(previousPosition, m_Session.RobotPosition);
 			}
-			else
+			else if (m_Session.LastPulseSteps.Count == 0)
 			{
 				SetInputLocked(false);
 			}

@@ -550,7 +550,7 @@ public static partial class LevelEditor
         var next = level.SetProp(position, new PropState { Type = EPropType.ReactorControl, ReactorId = reactorId });
         next = next with
         {
-            Reactors = new List<ReactorState>(level.Reactors)
+            Reactors = new List<ReactorState>(level.Reactors.Where(reactor => reactor.ControlPosition != position))
             {
                 new ReactorState
                 {
