@@ -55,9 +55,9 @@ public sealed partial class LevelSolver
       context.RecordDecisionState(choices.Length);
       if (choices.Length == 0)
       {
-         BranchResult empty = BranchResult.Lose();
-         context.Cache(cacheKey, empty);
-         return empty;
+         BranchResult lost = BranchResult.Lose();
+         context.Cache(cacheKey, lost);
+         return lost;
       }
 
       BranchResult result = EvaluateChoices(level, remainingDepth, context, choices, interactedProps);

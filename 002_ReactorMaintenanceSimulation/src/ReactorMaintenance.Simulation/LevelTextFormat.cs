@@ -229,7 +229,7 @@ public static class LevelTextFormat
             {
                 if (IsBlankOrComment(line))
                 {
-                    m_Position++;
+                    m_LineIndex++;
                     continue;
                 }
 
@@ -272,7 +272,7 @@ public static class LevelTextFormat
 
         private void ReadHeaderLine(string line)
         {
-            m_Position++;
+            m_LineIndex++;
             var colon = line.IndexOf(':');
             if (colon < 0)
             {
@@ -336,7 +336,7 @@ public static class LevelTextFormat
 
         private void ReadSection(string name)
         {
-            m_Position++;
+            m_LineIndex++;
             switch (name)
             {
                 case "terrain":
@@ -375,7 +375,7 @@ public static class LevelTextFormat
         {
             while (TryPeek(out var blank) && blank.Length == 0)
             {
-                m_Position++;
+                m_LineIndex++;
             }
             var cells = new T[m_Width * m_Height];
             for (var row = 0; row < m_Height; row++)
@@ -392,7 +392,7 @@ public static class LevelTextFormat
                 {
                     cells[(row * m_Width) + column] = glyph(line[column]);
                 }
-                m_Position++;
+                m_LineIndex++;
             }
             return cells;
         }
@@ -413,7 +413,7 @@ public static class LevelTextFormat
                 {
                     return;
                 }
-                m_Position++;
+                m_LineIndex++;
                 if (IsBlankOrComment(line))
                 {
                     continue;
@@ -619,9 +619,9 @@ public static class LevelTextFormat
 
         private bool TryPeek(out string line)
         {
-            if (m_Position < m_Lines.Length)
+            if (m_LineIndex < m_Lines.Length)
             {
-                line = m_Lines[m_Position];
+                line = m_Lines[m_LineIndex];
                 return true;
             }
             line = string.Empty;
@@ -739,7 +739,7 @@ public static class LevelTextFormat
 
         private int m_Height;
 
-        private int m_Position;
+        private int m_LineIndex;
 
         private RobotState m_Robot = new();
 

@@ -67,7 +67,7 @@ internal static class NetworkPressureDebtSystem
 
         foreach (GridPosition valvePosition in SprinklerSystem.ActiveFedValvePositions(level))
         {
-            UndergroundCell underground = level.GetUnderground(valvePosition, carrier)!;
+            UndergroundCell underground = level.GetUnderground(valvePosition, carrier);
             float deltaAmount = underground.Amount * Balancing.Current.SprinklerPressureDebtFactor;
             float deltaIntensity = underground.Intensity * Balancing.Current.SprinklerPressureDebtFactor;
             if (deltaAmount > 0f && deltaIntensity > 0f)

@@ -42,7 +42,7 @@ internal static class SurfaceInteractionSystem
         var surface = level.GetSurface(position);
         if (IsIgnitableFuel(surface))
         {
-            if (surface.Electricity > Simulation.Balancing.Current.ElectricitySafe) ApplyIgnition(
+            if (surface.Electricity > Balancing.Current.ElectricitySafe) ApplyIgnition(
                 level,
                 position,
                 SimulationBands.Fuel(surface.Fuel),
@@ -75,11 +75,11 @@ internal static class SurfaceInteractionSystem
         if (surface.Water <= 0f) return;
         var evaporation = System.Math.Min(
             surface.Water,
-            Simulation.Balancing.Current.AmbientEvaporationPerStep
-            + surface.Heat * Simulation.Balancing.Current.HeatEvaporationScale);
+            Balancing.Current.AmbientEvaporationPerStep
+            + surface.Heat * Balancing.Current.HeatEvaporationScale);
         var index = level.Index(position);
         deltas[index].Water -= evaporation;
-        deltas[index].Heat -= evaporation * Simulation.Balancing.Current.EvaporationCoolingScale;
+        deltas[index].Heat -= evaporation * Balancing.Current.EvaporationCoolingScale;
     }
 
     private static void ApplyAdjacentInteractions(
@@ -90,10 +90,10 @@ internal static class SurfaceInteractionSystem
     {
         var surfaceA = level.GetSurface(a);
         var surfaceB = level.GetSurface(b);
-        FlowBetween(level, a, b, surfaceA.Fuel, surfaceB.Fuel, Simulation.Balancing.Current.FlowInteraction(ESurfaceQuantity.Fuel), deltas);
-        FlowBetween(level, a, b, surfaceA.Water, surfaceB.Water, Simulation.Balancing.Current.FlowInteraction(ESurfaceQuantity.Water), deltas);
-        FlowBetween(level, a, b, surfaceA.Electricity, surfaceB.Electricity, Simulation.Balancing.Current.FlowInteraction(ESurfaceQuantity.Electricity), deltas);
-        FlowBetween(level, a, b, surfaceA.Heat, surfaceB.Heat, Simulation.Balancing.Current.FlowInteraction(ESurfaceQuantity.Heat), deltas);
+        FlowBetween(level, a, b, surfaceA.Fuel, surfaceB.Fuel, Balancing.Current.FlowInteraction(ESurfaceQuantity.Fuel), deltas);
+        FlowBetween(level, a, b, surfaceA.Water, surfaceB.Water, Balancing.Current.FlowInteraction(ESurfaceQuantity.Water), deltas);
+        FlowBetween(level, a, b, surfaceA.Electricity, surfaceB.Electricity, Balancing.Current.FlowInteraction(ESurfaceQuantity.Electricity), deltas);
+        FlowBetween(level, a, b, surfaceA.Heat, surfaceB.Heat, Balancing.Current.FlowInteraction(ESurfaceQuantity.Heat), deltas);
         ApplyAdjacentIgnition(level, a, b, surfaceA, surfaceB, deltas);
     }
 
@@ -106,7 +106,7 @@ internal static class SurfaceInteractionSystem
         EBand colBand,
         SurfaceDelta[] deltas)
     {
-        ApplyEffect(level, position, Simulation.Balancing.Current.SameCellInteraction(rowCarrier, rowBand, colCarrier, colBand), deltas);
+        ApplyEffect(level, position, Balancing.Current.SameCellInteraction(rowCarrier, rowBand, colCarrier, colBand), deltas);
     }
 
     private static void ApplyEffect(
@@ -154,17 +154,17 @@ internal static class SurfaceInteractionSystem
 
     private static bool IsIgnitableFuel(SurfaceState surface)
     {
-        return surface.Fuel > Simulation.Balancing.Current.FuelSafe && !IsDilutedFuel(surface);
+        return surface.Fuel > Balancing.Current.FuelSafe && !IsDilutedFuel(surface);
     }
 
     private static bool IsDilutedFuel(SurfaceState surface)
     {
-        return surface.Fuel > 0f && surface.Water > Simulation.Balancing.Current.WaterSafe && surface.Water >= surface.Fuel;
+        return surface.Fuel > 0f && surface.Water > Balancing.Current.WaterSafe && surface.Water >= surface.Fuel;
     }
 
     private static bool IsElectricWater(SurfaceState surface)
     {
-        return surface.Water > Simulation.Balancing.Current.WaterSafe && surface.Electricity > Simulation.Balancing.Current.ElectricitySafe;
+        return surface.Water > Balancing.Current.WaterSafe && surface.Electricity > Balancing.Current.ElectricitySafe;
     }
 
     private static bool IsOpenFlame(LevelState level, GridPosition position)
@@ -179,14 +179,14 @@ internal static class SurfaceInteractionSystem
         EBand ignitionBand,
         SurfaceDelta[] deltas)
     {
-        ApplyEffect(level, position, Simulation.Balancing.Current.IgnitionInteraction(fuelBand, ignitionBand), deltas);
+        ApplyEffect(level, position, Balancing.Current.IgnitionInteraction(fuelBand, ignitionBand), deltas);
     }
 
     private static void ApplyElectricWaterIgnition(LevelState level, GridPosition position, SurfaceDelta[] deltas)
     {
         var index = level.Index(position);
-        deltas[index].Heat += Simulation.Balancing.Current.ElectricWaterIgnitionHeat;
-        deltas[index].Fuel -= Simulation.Balancing.Current.ElectricWaterIgnitionFuelConsumption;
+        deltas[index].Heat += Balancing.Current.ElectricWaterIgnitionHeat;
+        deltas[index].Fuel -= Balancing.Current.ElectricWaterIgnitionFuelConsumption;
     }
 
     private static void FlowBetween(
@@ -227,8 +227,8 @@ internal static class SurfaceInteractionSystem
 
     private static float ElectricityFlowMultiplier(SurfaceState a, SurfaceState b)
     {
-        if (IsDilutedFuel(a) || IsDilutedFuel(b)) return Simulation.Balancing.Current.DilutedFuelElectricityFlowMultiplier;
-        return a.Water > Simulation.Balancing.Current.WaterSafe || b.Water > Simulation.Balancing.Current.WaterSafe ? Simulation.Balancing.Current.WetElectricityFlowMultiplier : 1f;
+        if (IsDilutedFuel(a) || IsDilutedFuel(b)) return Balancing.Current.DilutedFuelElectricityFlowMultiplier;
+        return a.Water > Balancing.Current.WaterSafe || b.Water > Balancing.Current.WaterSafe ? Balancing.Current.WetElectricityFlowMultiplier : 1f;
     }
 
     private sealed class SurfaceDelta

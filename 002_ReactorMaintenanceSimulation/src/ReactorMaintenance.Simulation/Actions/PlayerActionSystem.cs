@@ -50,7 +50,6 @@ internal static class PlayerActionSystem
             return Refuse(level, "NO PROP");
         }
 
-        var isLengthy = true;
         var result = prop.Type switch
         {
             EPropType.Flow or EPropType.IsolationValve or EPropType.Consumer => ToggleProp(level, targetPosition, prop),
@@ -62,7 +61,7 @@ internal static class PlayerActionSystem
             EPropType.ReactorControl => ActivateReactorControl(level, targetPosition, resolveLengthyAction),
             _ => Refuse(level, "PROP NOT INTERACTIVE")
         };
-        isLengthy = prop.Type is not (EPropType.SprinklerValve or EPropType.Fire);
+        var isLengthy = prop.Type is not (EPropType.SprinklerValve or EPropType.Fire);
         return isLengthy && prop.Type != EPropType.ReactorControl
             ? resolveLengthyAction(result)
             : result;

@@ -1,5 +1,3 @@
-using ReactorMaintenance.Simulation;
-
 namespace ReactorMaintenance.Simulation
 {
     public sealed class LevelGenerationRequestValidator
