@@ -8,12 +8,7 @@ namespace ReactorMaintenance.Godot.Audio;
 
 public sealed class PropAmbientAudio
 {
-	private readonly record struct SLoop(SfxId Id, string Owner, GridPosition Position)
-	{
-		public SfxId Id { get; init; } = Id;
-		public string Owner { get; init; } = Owner;
-		public GridPosition Position { get; init; } = Position;
-	}
+	private readonly record struct SLoop(SfxId Id, string Owner, GridPosition Position);
 
 	private readonly Func<GridPosition, Vector2> m_GridPositionToWorld;
 	private readonly HashSet<(SfxId Id, string Owner)> m_Running = new();

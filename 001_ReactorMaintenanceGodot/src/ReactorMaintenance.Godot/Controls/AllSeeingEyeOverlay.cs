@@ -601,7 +601,7 @@ public partial class AllSeeingEyeOverlay : Control
             var cellSize = Mathf.Floor(Math.Min(available.X / Math.Max(1, m_Level.Width), available.Y / Math.Max(1, m_Level.Height)));
             cellSize = Math.Max(12.0f, cellSize);
             var gridSize = new Vector2(m_Level.Width * cellSize, m_Level.Height * cellSize);
-            var origin = (((Size - gridSize) / 2.0f).Max(new Vector2(c_CoordinateMargin, c_CoordinateMargin)));
+            var origin = ((Size - gridSize) / 2.0f).Max(new Vector2(c_CoordinateMargin, c_CoordinateMargin));
             return new SGridLayout(cellSize, origin);
         }
 

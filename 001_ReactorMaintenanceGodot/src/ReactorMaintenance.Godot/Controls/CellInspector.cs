@@ -14,7 +14,7 @@ public partial class CellInspector : PanelContainer
 
     public override void _Ready()
     {
-        GetNode<TextureRect>("Body/Header/ScannerIcon").Texture = FrontendAssets.LoadTexture("res://Assets/Ui/scanner_eye_icon.png");
+        GetNode<TextureRect>("Body/Header/ScannerIcon").Texture = FrontendAssets.LoadTexture(FrontendAssets.ScannerEyeIcon);
         m_Text = GetNode<Label>("Body/TextScroll/Text");
     }
 

@@ -45,7 +45,7 @@ public static class GridAnimationRegistry
             EGridVisualEffect.ElectricalConduction => "res://Assets/Grid/Effects/electrical_conduction.png",
             _ => "res://Assets/Grid/Effects/pulse.png",
         };
-        return OneShot(path, 8.0f);
+        return OneShot(path, GridPlaybackTiming.EffectFramesPerSecond);
     }
 
     private static GridAnimationDescriptor Loop(string path, float framesPerSecond)

@@ -11,7 +11,7 @@ public sealed class FrontendSession
         Id = "random-maintenance",
         Name = "Random Maintenance Shift",
         FlavorText = "Generate a seed-driven maintenance shift before starting.",
-        LevelPath = System.String.Empty
+        LevelPath = string.Empty
     };
 
     public FrontendSession(CampaignManifest campaign)

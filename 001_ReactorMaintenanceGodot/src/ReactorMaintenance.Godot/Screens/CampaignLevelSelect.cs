@@ -94,7 +94,7 @@ public partial class CampaignLevelSelect : ScreenBase
     {
         bool isComingSoon = IsComingSoon(m_SelectedIndex);
         m_Play.Disabled = isComingSoon;
-        m_Play.TooltipText = isComingSoon ? "Rest of campaign coming soon." : string.Empty;
+        m_Play.TooltipText = isComingSoon ? CampaignLevelGridButton.ComingSoonTooltip : string.Empty;
     }
 
     private static bool IsComingSoon(int index)

@@ -63,7 +63,7 @@ public partial class GenerationScreen : ScreenBase
 		ConfigureButton(GetNode<PrimaryButton>("%BackButton"), "Back", () => CloseThen(app.ShowMainMenu));
 
 		ApplySeedProfile();
-		await Controls.UiChoreography.PlayStandardShow(this);
+		await UiChoreography.PlayStandardShow(this);
 	}
 
 	private static void ClearChildren(Node node)

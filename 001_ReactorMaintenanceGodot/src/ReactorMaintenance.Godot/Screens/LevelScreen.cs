@@ -116,7 +116,7 @@ namespace ReactorMaintenance.Godot.Screens
 		{
 			m_GridViewport = GetNode<GridViewport>("%GridViewport");
 			m_GridViewport.SetLevelState(m_Session!.LevelState);
-			m_WrenchCursor = FrontendAssets.LoadTexture("res://Assets/Ui/wrench_cursor.png");
+			m_WrenchCursor = FrontendAssets.LoadTexture(FrontendAssets.WrenchCursor);
 			m_GridViewport.OnCellHovered += OnCellHovered;
 			m_GridViewport.OnGridClicked += OnGridClicked;
 			m_GridViewport.OnPropInteractClicked += OnPropInteractClicked;
@@ -230,7 +230,7 @@ namespace ReactorMaintenance.Godot.Screens
 			m_PulsePlaybackStartSnapshot = null;
 			if (m_Session is not null)
 			{
-				SetEditorStatus(m_Session?.LevelState.Global.Status ?? "Action unavailable.");
+				SetEditorStatus(m_Session.LevelState.Global.Status ?? "Action unavailable.");
 			}
 
 			return false;
@@ -756,7 +756,7 @@ namespace ReactorMaintenance.Godot.Screens
 			Timer timer = new()
 			{
 				OneShot = false,
-				WaitTime = 0.25
+				WaitTime = GridPlaybackTiming.PulsePlaybackStepSeconds
 			};
 			timer.Timeout += () =>
 			{
@@ -790,8 +790,7 @@ namespace ReactorMaintenance.Godot.Screens
 		private void ShowPlaybackSnapshot(LevelState snapshot)
 		{
 			m_GridViewport?.SetLevelState(snapshot);
-			Vector2I cell = new(snapshot.Robot.Position.X, snapshot.Robot.Position.Y);
-			GridPosition position = new(cell.X, cell.Y);
+			GridPosition position = new(snapshot.Robot.Position.X, snapshot.Robot.Position.Y);
 			m_Inspector?.SetCellInfo(
 				snapshot,
 				snapshot.InBounds(position) ? position : snapshot.Robot.Position,
