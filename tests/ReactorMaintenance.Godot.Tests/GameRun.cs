@@ -59,10 +59,10 @@ internal sealed class GameRun : IDisposable
     {
         for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder != null; folder = folder.Parent)
         {
-            if (Directory.Exists(Path.Combine(folder.FullName, "001_ReactorMaintenanceGodot")))
-                return Path.Combine(folder.FullName, "001_ReactorMaintenanceGodot");
+            if (Directory.Exists(Path.Combine(folder.FullName, "ReactorMaintenance.Godot")))
+                return Path.Combine(folder.FullName, "ReactorMaintenance.Godot");
         }
 
-        throw new DirectoryNotFoundException("001_ReactorMaintenanceGodot");
+        throw new DirectoryNotFoundException("ReactorMaintenance.Godot");
     }
 }
