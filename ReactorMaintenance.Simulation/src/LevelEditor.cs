@@ -84,7 +84,9 @@ public static partial class LevelEditor
         }
 
         var next = ClearLeak(level, leak);
-        next = next.SetUnderground(leak.UndergroundPosition, carrier, new UndergroundCell());
+        next = next.SetUnderground(leak.UndergroundPosition, carrier, carrier == ECarrierType.Electricity
+            ? level.GetUnderground(leak.UndergroundPosition, carrier) with { State = EUndergroundState.Intact }
+            : new UndergroundCell());
         return EditResult.Succeeded(next);
     }
 

@@ -79,12 +79,17 @@ public class LevelEditorTests
         var reactor = LevelEditor.TryDeleteProp(m_Level, new GridPosition(3, 1));
         var leak = LevelEditor.TryDeleteLeak(m_Level, new GridPosition(2, 4), ECarrierType.Fuel);
         var nothing = LevelEditor.TryDeleteProp(m_Level, s_Cell);
+        var wired = Apply(EEditorTool.Underground, new GridPosition(7, 3), ECarrierType.Electricity);
+        var electricLeak = LevelEditor.Apply(wired, new GridPosition(7, 3), new EditorToolCommand { Tool = EEditorTool.Leak, Carrier = ECarrierType.Electricity });
+        var cable = LevelEditor.TryDeleteLeak(electricLeak, new GridPosition(6, 3), ECarrierType.Electricity);
 
         Assert.Empty(underground.Level.Leaks);
         Assert.False(underground.Level.GetUnderground(new GridPosition(2, 4), ECarrierType.Fuel).IsPresent);
         Assert.Empty(reactor.Level.Reactors);
         Assert.Equal(EPropType.None, reactor.Level.GetProp(new GridPosition(3, 1)).Type);
         Assert.Empty(leak.Level.Leaks);
+        Assert.Equal(m_Level.Leaks, cable.Level.Leaks);
+        Assert.Equal(EUndergroundState.Intact, cable.Level.GetUnderground(new GridPosition(7, 3), ECarrierType.Electricity).State);
         Assert.False(nothing.Success);
         Assert.Equal("No prop exists at this cell.", nothing.Reason);
     }
