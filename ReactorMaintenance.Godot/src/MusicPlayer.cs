@@ -5,6 +5,8 @@ namespace ReactorMaintenance.Godot;
 
 public partial class MusicPlayer : Node
 {
+    private const string c_IntroTrack = "res://Assets/Music/intro.mp3";
+
     private AudioStreamPlayer m_Player = null;
     private List<string> m_Playlist = null;
     private RandomNumberGenerator m_Rng = null;
@@ -38,7 +40,7 @@ public partial class MusicPlayer : Node
 
         ShufflePlaylist();
 
-        m_Playlist.Insert(0, "res://Assets/Music/intro.mp3");
+        m_Playlist.Insert(0, c_IntroTrack);
 
         PlayCurrent();
     }
@@ -49,6 +51,7 @@ public partial class MusicPlayer : Node
 
         if (m_TrackIndex >= m_Playlist.Count)
         {
+            m_Playlist.Remove(c_IntroTrack);
             ShufflePlaylist();
             m_TrackIndex = 0;
         }

@@ -9,12 +9,13 @@ public class SoundTests
         ListeningApp app = null;
         using var game = new GameRun { MainNode = () => app = new ListeningApp() };
 
-        game.Play("key Space", "press New Campaign", "press Begin", GameRun.Cell(1, 4), GameRun.Cell(1, 3), GameRun.Idle);
+        game.Play(["key Space", "press New Campaign", "press Begin", GameRun.Cell(1, 4), GameRun.Cell(1, 3), "press Options", .. Enumerable.Repeat(GameRun.Idle, 30)]);
 
         var music = app.Heard.Where(sound => sound.StartsWith("Music:")).ToList();
         Assert.Equal("Music:intro.mp3", music[0]);
         Assert.True(music.Count >= 3 && music.Skip(1).All(track => track.EndsWith(".ogg")) && music[1] != music[2], string.Join(", ", music));
-        Assert.Contains("UI:button_press.ogg", app.Heard);
+        Assert.Equal(3, app.Heard.Count(sound => sound == "UI:button_hover.ogg"));
+        Assert.Equal(3, app.Heard.Count(sound => sound == "UI:button_press.ogg"));
         Assert.Contains("SFX:robot_step.ogg", app.Heard);
         Assert.Contains("UI:clock_tick.mp3", app.Heard);
         Assert.Contains("Ambient:flow_fuel.mp3", app.Heard);

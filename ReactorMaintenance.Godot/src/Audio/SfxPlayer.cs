@@ -85,9 +85,9 @@ public partial class SfxPlayer : Node
 	{
 		if (!m_Streams.TryGetValue(id, out AudioStream? stream))
 			return;
-		if (id == SfxId.ButtonHover && m_LastUiById.TryGetValue(id, out AudioStreamPlayer? activeHover) && activeHover.Playing)
+		if (id == SfxId.ButtonHover && m_LastUiById.TryGetValue(id, out AudioStreamPlayer? activeHover) && activeHover.Playing && activeHover.Stream == stream)
 			return;
-		if (m_LastUiById.TryGetValue(id, out AudioStreamPlayer? active) && active.Playing && !ShouldRestartUi(id))
+		if (m_LastUiById.TryGetValue(id, out AudioStreamPlayer? active) && active.Playing && active.Stream == stream && !ShouldRestartUi(id))
 			return;
 
 		AudioStreamPlayer player = NextUiPlayer();
