@@ -112,7 +112,9 @@ public partial class AnalogClock : Control
         var clockwiseDistance = ClockwiseDistance(m_CurrentMinutes, target);
         if (clockwiseDistance == 0)
             clockwiseDistance = AnalogClockMath.MinutesOnFace;
-        m_StartMinutes = m_CurrentMinutes;
+        m_StartMinutes = m_Animating
+            ? m_StartMinutes + (m_TargetMinutes - m_StartMinutes) * AnalogClockMath.EaseInOut(m_Elapsed / m_Duration)
+            : m_CurrentMinutes;
         m_TargetMinutes = m_CurrentMinutes + clockwiseDistance;
         m_Duration = Math.Max(0.01f, duration);
         m_Elapsed = 0f;
