@@ -249,14 +249,23 @@ public partial class GenerationScreen : ScreenBase
 		}
 
 		await AnalyzeAsync(requestId);
+		if (requestId != m_ActiveRequestId)
+		{
+			return;
+		}
+
 		SetStatus("Generated and saved " + m_CurrentPath);
 		SetBusy(false);
 	}
 
 	private async Task AnalyzeAsync()
 	{
-		await AnalyzeAsync(++m_ActiveRequestId);
-		SetBusy(false);
+		int requestId = ++m_ActiveRequestId;
+		await AnalyzeAsync(requestId);
+		if (requestId == m_ActiveRequestId)
+		{
+			SetBusy(false);
+		}
 	}
 
 	private async Task AnalyzeAsync(int requestId)
